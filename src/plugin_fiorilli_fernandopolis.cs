@@ -49,6 +49,99 @@ namespace plugins
 
         }//BeltaroEnviarLoteRps()
 
+        public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio,
+                                        string url,
+                                        System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
+                                        int tentativas,
+                                        int intervalo,
+                                        ref string resposta)
+        {
+            // The city's synchronous operation answers in one call, so tentativas and intervalo
+            // are not used.
+            nfsecomum.Log.WriteLine("plugin_fiorilli_fernandopolis BeltaroEnviarLoteRpsSincrono " + VERSAO);
+            nfse_fiorilli_fernandopolis.EnviarLoteRpsEnvio envioFormatado = ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio);
+            string cnpj = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
+
+            Stream mstrm = new MemoryStream(512000);
+            XmlSerializer xser = new XmlSerializer(typeof(nfse_fiorilli_fernandopolis.EnviarLoteRpsEnvio));
+            xser.Serialize(mstrm, envioFormatado);
+            mstrm.Seek(0, SeekOrigin.Begin);
+
+
+            Byte[] ret = new Byte[mstrm.Length];
+            mstrm.Read(ret, 0, (int)mstrm.Length);
+
+            String xmlEnvio = Encoding.UTF8.GetString(ret);
+
+            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
+
+            // Namespaces: the root is renamed to the synchronous request of the city
+            xmlEnvio = xmlEnvio.Replace("<EnviarLoteRpsEnvio xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<EnviarLoteRpsSincronoEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\">");
+            xmlEnvio = xmlEnvio.Replace("<EnviarLoteRpsEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<EnviarLoteRpsSincronoEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\">");
+            xmlEnvio = xmlEnvio.Replace("</EnviarLoteRpsEnvio>", "</EnviarLoteRpsSincronoEnvio>");
+            xmlEnvio = xmlEnvio.Replace("<?xml version=\"1.0\"?>", "");
+
+            nfsecomum.Log.WriteLine("ENVIO alterado\r\n" + xmlEnvio);
+
+            string result = TransmiteHttps(xmlEnvio,
+                                                url,
+                                                certificado,
+                                                envio.Credenciais.Usuario,
+                                                envio.Credenciais.Senha,
+                                                "ws:recepcionarLoteRpsSincrono");
+
+            nfsecomum.Log.WriteLine("RESPOSTA\r\n" + result);
+
+            try
+            {
+                System.Xml.XmlDocument retNfse = new System.Xml.XmlDocument();
+                retNfse.LoadXml(result);
+                System.Xml.XmlNodeList protocoloNodeList = retNfse.GetElementsByTagName("Protocolo", "*");
+
+                if (protocoloNodeList != null && protocoloNodeList.Count > 0)
+                {
+                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" +
+                                retNfse.GetElementsByTagName("NumeroLote", "*")[0].InnerText +
+                                "</NumeroLote><DataRecebimento>" +
+                                retNfse.GetElementsByTagName("DataRecebimento", "*")[0].InnerText +
+                                "</DataRecebimento><Protocolo>" +
+                                protocoloNodeList[0].InnerText +
+                                "</Protocolo></EnviarLoteRpsResposta>";
+                }
+                else
+                {
+                    // resposta contém mensagem de erro da Prefeitura?
+                    result = montaMensagemRetorno(result, cnpj);
+
+                    // A primeira mensagem e gravada em lotes\ para o CNPJ, e montaMensagemRetorno a
+                    // le quando uma consulta posterior recebe L158 ou E179
+                    System.Xml.XmlDocument mensagens = new System.Xml.XmlDocument();
+                    mensagens.LoadXml("<ListaMensagemRetorno>" + result + "</ListaMensagemRetorno>");
+                    System.Xml.XmlNode primeira = mensagens.DocumentElement.FirstChild;
+                    Directory.CreateDirectory("lotes");
+                    StreamWriter fout = new StreamWriter("lotes\\" + cnpj);
+                    fout.WriteLine(primeira.ChildNodes[0].InnerText);
+                    fout.WriteLine(primeira.ChildNodes[1].InnerText);
+                    fout.WriteLine(primeira.ChildNodes[2].InnerText);
+                    fout.Close();
+
+                    resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
+                                result +
+                                "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                }
+            }
+            catch (Exception excecao)
+            {
+                nfsecomum.Log.WriteLine("Nota com erro 2: catch: " + excecao.Message);
+                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno>" +
+                                "<Codigo>E90</Codigo>" +
+                                "<Mensagem>Erro de exceção no plugin_tecnosis</Mensagem>" +
+                                "<Correcao>" + excecao.Message + "</Correcao>" +
+                                "</MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+            }
+
+        }//BeltaroEnviarLoteRpsSincrono()
+
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio,
                                 string url,
                                 System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
@@ -295,6 +388,77 @@ namespace plugins
 
         }//BeltaroConsultarNfse()
 
+        public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio,
+                                        string url,
+                                        System.Security.Cryptography.X509Certificates.X509Certificate2 certificado,
+                                        ref string resposta)
+        {
+            nfsecomum.Log.WriteLine("plugin_fiorilli_fernandopolis BeltaroCancelarNfse " + VERSAO);
+            nfse_fiorilli_fernandopolis.CancelarNfseEnvio envioFormatado = ConverteCancelarNfseEnvio(envio.CancelarNfseEnvio);
+
+            Stream mstrm = new MemoryStream(512000);
+            XmlSerializer xser = new XmlSerializer(typeof(nfse_fiorilli_fernandopolis.CancelarNfseEnvio));
+            xser.Serialize(mstrm, envioFormatado);
+            mstrm.Seek(0, SeekOrigin.Begin);
+
+
+            Byte[] ret = new Byte[mstrm.Length];
+            mstrm.Read(ret, 0, (int)mstrm.Length);
+
+            String xmlEnvio = Encoding.UTF8.GetString(ret);
+
+            nfsecomum.Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
+
+            // Namespaces
+            xmlEnvio = xmlEnvio.Replace("<CancelarNfseEnvio xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<CancelarNfseEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\">");
+            xmlEnvio = xmlEnvio.Replace("<CancelarNfseEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">", "<CancelarNfseEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\">");
+            xmlEnvio = xmlEnvio.Replace("<?xml version=\"1.0\"?>", "");
+
+            nfsecomum.Log.WriteLine("ENVIO alterado\r\n" + xmlEnvio);
+
+            string result = TransmiteHttps(xmlEnvio,
+                                                url,
+                                                certificado,
+                                                envio.Credenciais.Usuario,
+                                                envio.Credenciais.Senha,
+                                                "ws:cancelarNfse");
+            nfsecomum.Log.WriteLine("RESPOSTA\r\n" + result);
+
+            try
+            {
+                System.Xml.XmlDocument retNfse = new System.Xml.XmlDocument();
+                retNfse.LoadXml(result);
+                System.Xml.XmlNodeList tipoNodeList = null;
+                tipoNodeList = retNfse.GetElementsByTagName("Confirmacao", "*");
+
+
+                if (tipoNodeList != null && tipoNodeList.Count > 0)
+                {
+                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                                MontaRetCancelamento(result, envio) +
+                                "</CancelarNfseResposta>";
+                }
+                else
+                {
+                    // resposta contém mensagem de erro da Prefeitura?
+                    result = montaMensagemRetorno(result, "");
+                    resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
+                                result +
+                                "</ListaMensagemRetorno></CancelarNfseResposta>";
+                }
+            }
+            catch (Exception excecao)
+            {
+                nfsecomum.Log.WriteLine("Nota com erro 2: catch: " + excecao.Message);
+                resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno>" +
+                                "<Codigo>E99</Codigo>" +
+                                "<Mensagem>Erro de exceção no plugin_tecnosis</Mensagem>" +
+                                "<Correcao>" + excecao.Message + "</Correcao>" +
+                                "</MensagemRetorno></ListaMensagemRetorno></CancelarNfseResposta>";
+            }
+
+        }//BeltaroCancelarNfse()
+
         private nfse_fiorilli_fernandopolis.EnviarLoteRpsEnvio
         ConverteEnviarLoteRpsEnvio(EnviarLoteRpsEnvio orig)
         {
@@ -310,10 +474,12 @@ namespace plugins
             retorno.LoteRps.CpfCnpj = new nfse_fiorilli_fernandopolis.tcCpfCnpj();
             if (orig.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj)
             {
+                retorno.LoteRps.CpfCnpj.ItemElementName = nfse_fiorilli_fernandopolis.ItemChoiceType.Cnpj;
                 retorno.LoteRps.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
             }
             else
             {
+                retorno.LoteRps.CpfCnpj.ItemElementName = nfse_fiorilli_fernandopolis.ItemChoiceType.Cpf;
                 retorno.LoteRps.CpfCnpj.Item = orig.LoteRps.CpfCnpj.Item;
             }
             retorno.LoteRps.InscricaoMunicipal = orig.LoteRps.InscricaoMunicipal;
@@ -555,7 +721,7 @@ namespace plugins
             retorno.Faixa = new nfse_fiorilli_fernandopolis.ConsultarNfseFaixaEnvioFaixa();
             // The NFS-e number goes through retornaNumeroNfse before being sent.
             retorno.Faixa.NumeroNfseInicial = Funcoes.FunGenericas.retornaNumeroNfse( orig.Faixa.NumeroNfseInicial );
-            retorno.Faixa.NumeroNfseFinal = Funcoes.FunGenericas.retornaNumeroNfse( orig.Faixa.NumeroNfseInicial );
+            retorno.Faixa.NumeroNfseFinal = Funcoes.FunGenericas.retornaNumeroNfse( orig.Faixa.NumeroNfseFinal );
             retorno.Pagina = orig.Pagina;
 
             return retorno;
@@ -791,30 +957,30 @@ namespace plugins
                     destValores.ValorServicos = origValores.ValorServicos;
                     destValores.ValorDeducoesSpecified = origValores.ValorDeducoesSpecified;
                     destValores.ValorDeducoes = origValores.ValorDeducoes;
-                    destValores.ValorPisSpecified = destValores.ValorPisSpecified;
-                    destValores.ValorPis = destValores.ValorPis;
-                    destValores.ValorCofinsSpecified = destValores.ValorCofinsSpecified;
-                    destValores.ValorCofins = destValores.ValorCofins;
-                    destValores.ValorInssSpecified = destValores.ValorInssSpecified;
-                    destValores.ValorInss = destValores.ValorInss;
-                    destValores.ValorIrSpecified = destValores.ValorIrSpecified;
-                    destValores.ValorIr = destValores.ValorIr;
-                    destValores.ValorCsllSpecified = destValores.ValorCsllSpecified;
-                    destValores.ValorCsll = destValores.ValorCsll;
-                    destValores.OutrasRetencoesSpecified = destValores.OutrasRetencoesSpecified;
-                    destValores.OutrasRetencoes = destValores.OutrasRetencoes;
-                    destValores.ValorIssSpecified = destValores.ValorIssSpecified;
-                    destValores.ValorIss = destValores.ValorIss;
-                    destValores.AliquotaSpecified = destValores.AliquotaSpecified;
-                    destValores.Aliquota = destValores.Aliquota;
-                    destValores.DescontoIncondicionadoSpecified = destValores.DescontoIncondicionadoSpecified;
-                    destValores.DescontoIncondicionado = destValores.DescontoIncondicionado;
-                    destValores.DescontoCondicionadoSpecified = destValores.DescontoCondicionadoSpecified;
-                    destValores.DescontoCondicionado = destValores.DescontoCondicionado;
+                    destValores.ValorPisSpecified = origValores.ValorPisSpecified;
+                    destValores.ValorPis = origValores.ValorPis;
+                    destValores.ValorCofinsSpecified = origValores.ValorCofinsSpecified;
+                    destValores.ValorCofins = origValores.ValorCofins;
+                    destValores.ValorInssSpecified = origValores.ValorInssSpecified;
+                    destValores.ValorInss = origValores.ValorInss;
+                    destValores.ValorIrSpecified = origValores.ValorIrSpecified;
+                    destValores.ValorIr = origValores.ValorIr;
+                    destValores.ValorCsllSpecified = origValores.ValorCsllSpecified;
+                    destValores.ValorCsll = origValores.ValorCsll;
+                    destValores.OutrasRetencoesSpecified = origValores.OutrasRetencoesSpecified;
+                    destValores.OutrasRetencoes = origValores.OutrasRetencoes;
+                    destValores.ValorIssSpecified = origValores.ValorIssSpecified;
+                    destValores.ValorIss = origValores.ValorIss;
+                    destValores.AliquotaSpecified = origValores.AliquotaSpecified;
+                    destValores.Aliquota = origValores.Aliquota;
+                    destValores.DescontoIncondicionadoSpecified = origValores.DescontoIncondicionadoSpecified;
+                    destValores.DescontoIncondicionado = origValores.DescontoIncondicionado;
+                    destValores.DescontoCondicionadoSpecified = origValores.DescontoCondicionadoSpecified;
+                    destValores.DescontoCondicionado = origValores.DescontoCondicionado;
                 }
                 destServico.IssRetido = origServico.IssRetido;
-                destServico.ResponsavelRetencaoSpecified = destServico.ResponsavelRetencaoSpecified;
-                destServico.ResponsavelRetencao = destServico.ResponsavelRetencao;
+                destServico.ResponsavelRetencaoSpecified = origServico.ResponsavelRetencaoSpecified;
+                destServico.ResponsavelRetencao = origServico.ResponsavelRetencao;
                 destServico.ItemListaServico = origServico.ItemListaServico;
                 destServico.CodigoCnaeSpecified = origServico.CodigoCnaeSpecified;
                 destServico.CodigoCnae = origServico.CodigoCnae;
@@ -1107,11 +1273,13 @@ namespace plugins
             // GetResponse is not caught here and reaches the caller.
             System.Net.HttpWebRequest conexao = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
 
-            // A client certificate is attached only for https URLs. For a plain http URL the
-            // certificado argument is ignored, and it may then be null.
+            // A client certificate is attached, and the server's is checked by ValidaCertificado,
+            // only for https URLs. For a plain http URL the certificado argument is ignored, and it
+            // may then be null.
             if (url.ToLower().StartsWith("https"))
             {
                 conexao.ClientCertificates.Add(certificado);
+                conexao.ServerCertificateValidationCallback = ValidaCertificado;
             }
             conexao.Method = "POST";
             conexao.ContentType = "application/xml";
