@@ -294,7 +294,7 @@ namespace plugins
                 else
                 {
                     // resposta contém mensagem de erro da Prefeitura?
-                    result = montaMensagemRetorno(result, "");
+                    result = montaMensagemRetorno(result, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item);
                     resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
                                 result +
                                 "</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
@@ -370,7 +370,7 @@ namespace plugins
                 else
                 {
                     // resposta contém mensagem de erro da Prefeitura?
-                    result = montaMensagemRetorno(result, "");
+                    result = montaMensagemRetorno(result, envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item);
                     resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
                                 result +
                                 "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
@@ -441,7 +441,7 @@ namespace plugins
                 else
                 {
                     // resposta contém mensagem de erro da Prefeitura?
-                    result = montaMensagemRetorno(result, "");
+                    result = montaMensagemRetorno(result, envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item);
                     resposta = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
                                 result +
                                 "</ListaMensagemRetorno></CancelarNfseResposta>";

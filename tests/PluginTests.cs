@@ -121,6 +121,13 @@ namespace tests
             string resposta = ConsultaRps();
             Assert.Contains("<InfNfse><Numero>2</Numero><CodigoVerificacao>3C6EF362</CodigoVerificacao>", resposta);
             Assert.Contains("<IdentificacaoRps><Numero>102</Numero>", resposta);
+
+            // Um RPS que o servico nao encontra (E179) volta com a mensagem gravada do lote recusado do prestador
+            Envia(Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml"));
+            BeltaroConsultarNfseRpsEnvio naoEmitido = Le<BeltaroConsultarNfseRpsEnvio>("consultarrps.xml");
+            naoEmitido.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero = "999";
+            plugin.BeltaroConsultarNfseRps(naoEmitido, url, null, ref resposta);
+            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E10</Codigo><Mensagem>RPS 101/A/1 ja emitido", resposta);
         }
 
         [Fact]
