@@ -508,7 +508,7 @@ namespace plugins
                 // "0000000000000123A". Input longer than 18 characters is not cut.
                 string idString = origInfRps.Id + origInfRps.IdentificacaoRps.Serie;
 
-                retornoRps.Id = ("rps").ToString() + idString.PadLeft(18, '0');
+                retornoRps.Id = "rps" + idString.PadLeft(18, '0');
                 retornoInfRps.IdentificacaoRps = new nfse_fiorilli_fernandopolis.tcIdentificacaoRps();
                 retornoInfRps.IdentificacaoRps.Numero = origInfRps.IdentificacaoRps.Numero;
                 retornoInfRps.IdentificacaoRps.Serie = origInfRps.IdentificacaoRps.Serie;
@@ -564,9 +564,9 @@ namespace plugins
                 {
                     retornoRpsServico.ResponsavelRetencaoSpecified = true;
                     retornoRpsServico.ResponsavelRetencao = origRpsServicoServico.ResponsavelRetencao;
-                    if (retornoRpsServico.ResponsavelRetencao == (sbyte)0)
+                    if (retornoRpsServico.ResponsavelRetencao == 0)
                     {
-                        retornoRpsServico.ResponsavelRetencao = (sbyte)1;
+                        retornoRpsServico.ResponsavelRetencao = 1;
                     }
                 }
                 else
