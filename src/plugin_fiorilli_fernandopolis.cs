@@ -196,12 +196,11 @@ namespace plugins
             {
                 System.Xml.XmlDocument retNfse = new System.Xml.XmlDocument();
                 retNfse.LoadXml(result);
-                System.Xml.XmlNodeList tipoNodeList = null;
                 // The reply is classified by whether any CompNfse element exists in any namespace.
                 // If one is found it is treated as success, otherwise the reply is parsed for
                 // error messages. Reply text that is not XML throws in LoadXml and falls to the
                 // catch below.
-                tipoNodeList = retNfse.GetElementsByTagName("CompNfse", "*");
+                System.Xml.XmlNodeList tipoNodeList = retNfse.GetElementsByTagName("CompNfse", "*");
 
 
                 if (tipoNodeList != null && tipoNodeList.Count > 0)
@@ -279,8 +278,7 @@ namespace plugins
             {
                 System.Xml.XmlDocument retNfse = new System.Xml.XmlDocument();
                 retNfse.LoadXml(result);
-                System.Xml.XmlNodeList tipoNodeList = null;
-                tipoNodeList = retNfse.GetElementsByTagName("CompNfse", "*");
+                System.Xml.XmlNodeList tipoNodeList = retNfse.GetElementsByTagName("CompNfse", "*");
 
 
                 if (tipoNodeList != null && tipoNodeList.Count > 0)
@@ -354,8 +352,7 @@ namespace plugins
             {
                 System.Xml.XmlDocument retNfse = new System.Xml.XmlDocument();
                 retNfse.LoadXml(result);
-                System.Xml.XmlNodeList tipoNodeList = null;
-                tipoNodeList = retNfse.GetElementsByTagName("CompNfse", "*");
+                System.Xml.XmlNodeList tipoNodeList = retNfse.GetElementsByTagName("CompNfse", "*");
 
 
                 if (tipoNodeList != null && tipoNodeList.Count > 0)
@@ -428,8 +425,7 @@ namespace plugins
             {
                 System.Xml.XmlDocument retNfse = new System.Xml.XmlDocument();
                 retNfse.LoadXml(result);
-                System.Xml.XmlNodeList tipoNodeList = null;
-                tipoNodeList = retNfse.GetElementsByTagName("Confirmacao", "*");
+                System.Xml.XmlNodeList tipoNodeList = retNfse.GetElementsByTagName("Confirmacao", "*");
 
 
                 if (tipoNodeList != null && tipoNodeList.Count > 0)
@@ -1070,8 +1066,7 @@ namespace plugins
             string cnpj       = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             string dataHora   = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
-            string auxNumeroNota = "";
-            auxNumeroNota = VerificaNumeroNfseParam(cnpj, numeroNfse);
+            string auxNumeroNota = VerificaNumeroNfseParam(cnpj, numeroNfse);
 
             string respostaNfse = "<RetCancelamento><NfseCancelamento versao=\"2.01\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" +
                               auxNumeroNota +
@@ -1112,10 +1107,9 @@ namespace plugins
             string identRpsSerie = ((idRpsList != null) && (idRpsList.Count > 0)) ? idRpsList[0].ChildNodes[1].InnerText : "";
             string identRpsTipo = ((idRpsList != null) && (idRpsList.Count > 0)) ? idRpsList[0].ChildNodes[2].InnerText : "";
             
-            string numeroNota = "";
             // The first Numero in document order is taken as the invoice number. If the reply has
             // none, numNfseList[0] is null and this throws NullReferenceException.
-            numeroNota = VerificaNumeroNfseParam(cnpj, numNfseList[0].InnerText);
+            string numeroNota = VerificaNumeroNfseParam(cnpj, numNfseList[0].InnerText);
 
             // IncentivoFiscal is always written as 2, regardless of the reply.
             string incentFiscal = "2";
@@ -1153,8 +1147,7 @@ namespace plugins
 
             if ((nfseSubsList != null) && (nfseSubsList.Count > 0))
             {
-                string auxNubNoSubstituida = "";
-                auxNubNoSubstituida = VerificaNumeroNfseParam(cnpj, nfseSubsList[0].InnerText);
+                string auxNubNoSubstituida = VerificaNumeroNfseParam(cnpj, nfseSubsList[0].InnerText);
                 respostaNfse = respostaNfse + "<NfseSubstituida>" +
                                auxNubNoSubstituida +
                                 "</NfseSubstituida>";
@@ -1218,9 +1211,7 @@ namespace plugins
                 if (codErro.Equals("L158") || codErro.Equals("E179"))   // Nota nao encontrada
                 {
                     // O codigo, a mensagem e a correcao sao lidos do arquivo gravado em lotes\ para o CNPJ
-                    string strLote = cnpj;
-
-                    StreamReader fin = new StreamReader("lotes\\" + strLote);
+                    StreamReader fin = new StreamReader("lotes\\" + cnpj);
                     codErro = fin.ReadLine();
                     descErro = fin.ReadLine();
                     solucao = fin.ReadLine();
