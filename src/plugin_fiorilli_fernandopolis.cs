@@ -1121,35 +1121,35 @@ namespace plugins
 
             // Dates missing from the reply default to the current local time. Convert.ToDateTime
             // uses the current culture and throws on text it cannot parse.
-            DateTime auxDate1 = DateTime.Now, auxDate2 = auxDate1, auxDate3 = auxDate1;
+            DateTime auxDataEmissao = DateTime.Now, auxDataEmissaoRps = auxDataEmissao, auxCompetencia = auxDataEmissao;
 
             if ((dataEmissaoTagList != null) && (dataEmissaoTagList.Count > 0))
             {
-                auxDate1 = Convert.ToDateTime(dataEmissaoTagList[0].InnerText);
+                auxDataEmissao = Convert.ToDateTime(dataEmissaoTagList[0].InnerText);
             }
             if ((competList != null) && (competList.Count > 0))
             {
                 // The RPS issue date is read as the second child of InfDeclaracaoPrestacaoServico,
                 // so it depends on that element order.
-                auxDate2 = Convert.ToDateTime(competList[0].ChildNodes[1].InnerText);
+                auxDataEmissaoRps = Convert.ToDateTime(competList[0].ChildNodes[1].InnerText);
             }
             if ((competTagList != null) && (competTagList.Count > 0))
             {
-                auxDate3 = Convert.ToDateTime(competTagList[0].InnerText);
+                auxCompetencia = Convert.ToDateTime(competTagList[0].InnerText);
             }
             string respostaNfse = "<CompNfse><Nfse versao=\"2.00\"><InfNfse><Numero>" +
                 numeroNota +
                 "</Numero><CodigoVerificacao>" +
                 codigoVeriTag[0].InnerText +
                 "</CodigoVerificacao><DataEmissao>" +
-                                    auxDate1.ToString("yyyy-MM-ddTHH:mm:ss").Replace(" ", "T") +
+                                    auxDataEmissao.ToString("yyyy-MM-ddTHH:mm:ss").Replace(" ", "T") +
                                     "</DataEmissao>";
 
             if ((nfseSubsList != null) && (nfseSubsList.Count > 0))
             {
-                string auxNubNoSubstituida = VerificaNumeroNfseParam(cnpj, nfseSubsList[0].InnerText);
+                string auxNumeroNfseSubstituida = VerificaNumeroNfseParam(cnpj, nfseSubsList[0].InnerText);
                 respostaNfse = respostaNfse + "<NfseSubstituida>" +
-                               auxNubNoSubstituida +
+                               auxNumeroNfseSubstituida +
                                 "</NfseSubstituida>";
             }
             respostaNfse = respostaNfse +
@@ -1160,9 +1160,9 @@ namespace plugins
                             "</Serie><Tipo>" +
                             ((identRpsTipo.Trim() != "") ? identRpsTipo : "1") +
                             "</Tipo></IdentificacaoRps><DataEmissao>" +
-                            auxDate2.ToString("yyyy-MM-ddTHH:mm:ss").Replace(" ", "T") +
+                            auxDataEmissaoRps.ToString("yyyy-MM-ddTHH:mm:ss").Replace(" ", "T") +
                             "</DataEmissao><Status>1</Status></Rps><Competencia>" +
-                            auxDate3.ToString("yyyy-MM-ddTHH:mm:ss").Replace(" ", "T") +
+                            auxCompetencia.ToString("yyyy-MM-ddTHH:mm:ss").Replace(" ", "T") +
                             "</Competencia>";
 
             if ((simplesList != null) && (simplesList.Count > 0))
